@@ -414,6 +414,11 @@ namespace FlorenceSuit
             var head = replacementModel.AddComponent<FlorenceHeadTracking>(); head.Player = controller;
             var face = replacementModel.AddComponent<FlorenceFace>(); face.Player = controller;
             replacementModel.AddComponent<FlorenceNativeMotion>();
+            replacementModel.AddComponent<FlorenceSecondaryMotion>();
+            replacementModel.AddComponent<FlorenceChestCorrectives>();
+            replacementModel.AddComponent<FlorenceRigidAccessories>();
+            replacementModel.AddComponent<FlorenceRigidBadge>();
+            FlorenceGarmentMotion.Attach(replacementModel);
             replacementModel.AddComponent<FlorenceToonFrame>();
             // The pelvis corrective is added only to the RalnoVio and Alluring Larkspur models.
             if (AssetName == "Florence_RalnoVio" || AssetName == "Florence_AlluringLarkspur") replacementModel.AddComponent<FlorencePelvisCorrective>();

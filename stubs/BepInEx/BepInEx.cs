@@ -104,15 +104,6 @@ namespace BepInEx.Bootstrap
                 return null;
             }
         }
-
-        // Host hook: loads every concrete BaseUnityPlugin type with [BepInPlugin] in the assembly.
-        public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly)
-        {
-            return assembly.GetTypes()
-                .Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
-                .OrderBy(t => t.FullName, StringComparer.Ordinal)
-                .Select(LoadPlugin).Where(p => p != null).ToList();
-        }
     }
 }
 

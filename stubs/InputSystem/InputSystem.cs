@@ -34,6 +34,9 @@ namespace UnityEngine.InputSystem
 
         // Host hook: the key reads wasPressedThisFrame during the next frame (Time.frameCount + 1) only.
         public void Press(Key key) { this[key].pressedFrame = Time.frameCount + 1; }
+
+        // On engine reset: a press is tied to a frame number, which starts again from zero.
+        internal void ReleaseAll() { foreach (var control in keys.Values) control.pressedFrame = int.MinValue; }
     }
 }
 

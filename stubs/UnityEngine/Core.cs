@@ -365,6 +365,7 @@ namespace UnityEngine
             SceneGraph.pendingDestroy.Clear();
             Time.time = Time.deltaTime = Time.unscaledTime = 0f;
             Time.frameCount = 0;
+            InputSystem.Keyboard.current.ReleaseAll();
             Log.Clear();
             Exceptions.Clear();
         }

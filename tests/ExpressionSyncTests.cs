@@ -107,6 +107,7 @@ namespace FlorenceSuit.Tests
                 Press(Key.F8, Key.F9);
                 block(false);
             }
+            EngineHost.RunFrames(15, .1f);
             Assert.Null(Flags(0));
             Assert.Empty(atClient);
 
@@ -126,7 +127,9 @@ namespace FlorenceSuit.Tests
             Assert.Equal(2, atClient.Count);
             EngineHost.RunFrames(2, .1f);
             Assert.Equal(3, atClient.Count);
-            EngineHost.RunFrames(31, .1f);
+            EngineHost.RunFrames(28, .1f);
+            Assert.Equal(3, atClient.Count);
+            EngineHost.RunFrames(3, .1f);
             Assert.Equal(4, atClient.Count);
             Assert.Equal((0UL, 0UL, (byte)1, (byte)2), atClient.Last());
 

@@ -29,7 +29,7 @@ namespace FlorenceSuit.Tests
         static string[] Names(StartOfRound round) => round.unlockablesList.unlockables.Select(s => s.unlockableName).ToArray();
 
         [Fact]
-        public void RoundStartAddsTheFlorenceSuitsOverThe753EntryThenAppendsAndASecondRoundAddsNone()
+        public void RoundStartFillsThe753EntryThenAppendsAndASecondRoundAddsNone()
         {
             Host.Start();
             var player = Host.Player("A", 0, Vector3.zero);
@@ -87,7 +87,7 @@ namespace FlorenceSuit.Tests
         }
 
         [Fact]
-        public void SuitListTemplateIsTheFirstUnlockedNon753SuitWithAMaterialAnd753EntriesAreFilledInOrder()
+        public void TemplateIsFirstUnlockedNon753SuitWithMaterialAnd753EntriesFillInOrder()
         {
             var list = new[] { Suit("Bare", tint: null), Suit("Locked", unlocked: false, tint: 1f), Suit("Leftover A", 753, tint: 2f), Suit("Green", tint: 3f), Suit("Leftover B", 753, tint: 4f) }.ToList();
             Assert.Equal(3, FlorenceSuitAvailability.Ensure(list));
@@ -110,7 +110,7 @@ namespace FlorenceSuit.Tests
             "{\"outfits\":[" + string.Join(",", ids.Select(id => "{\"id\":\"" + id + "\",\"chains\":[{\"root\":\"" + id + "Chain\",\"spring\":0.5}]}")) + "]}";
 
         [Fact]
-        public void WearingAFlorenceSuitBuildsItsBodyWithEveryScriptAndTheOutfitsProfileAndChangingSuitRemovesIt()
+        public void WearingASuitBuildsTheBodyWithEveryScriptAndProfileAndChangingSuitRemovesIt()
         {
             Host.Start(Host.Bundle("Florence_RalnoVio", N("Florence_RalnoVio", null, N("Marker")), Profiles("Default", "RalnoVio", "AlluringLarkspur")));
             var players = new[] { Host.Player("A", 0, Vector3.zero), Host.Player("B", 1, new Vector3(3, 0, 1)), Host.Player("C", 2, Vector3.right * -3) };
@@ -229,7 +229,11 @@ namespace FlorenceSuit.Tests
             // Pink while speaking: eyes and glow, but no grin over the talking mouth.
             voice.IsSpeaking = true;
             Plugin.PinkEffects[b.OwnerClientId] = true;
-            EngineHost.RunFrames(30);
+            EngineHost.RunFrames(3);
+            // Eases in at 6 a second: 0.3 after three frames.
+            Assert.Equal(0.3f, Slot(face, 1).GetFloat("_FlorencePinkGlow"), 1e-4f);
+            Assert.Equal(10.5f, W(face, "eyes_serious"), 1e-3f);
+            EngineHost.RunFrames(27);
             Assert.Equal(0.5f * 85, Mouth(face), 0.5f);
             Assert.Equal(0f, W(face, "mouth_teeth_smile"));
             Assert.Equal(0f, W(face, "mouth_smile"));

@@ -272,16 +272,19 @@ namespace FlorenceSuit.Tests
         public void HiddenFaceRestsAndAFarFaceUpdatesAtTheReducedRateWithTheSkippedTime()
         {
             var (a, b, face) = FaceScene();
+            Plugin.PinkEffects[b.OwnerClientId] = true;
+            EngineHost.RunFrames(60);
+            // The face is the model's only renderer: disabled, the model is hidden.
+            foreach (var on in new[] { false, true })
+            {
+                face.enabled = on;
+                EngineHost.RunFrames(3);
+                // Shown again, the grin eases in anew: 0.3 after three frames.
+                Assert.Equal(on ? (30f, 35f, 1f) : (0f, 0f, 0f), (System.MathF.Round(W(face, "mouth_teeth_smile")), W(face, "eyes_serious"), Slot(face, 1).GetFloat("_FlorencePinkGlow")));
+            }
+            Plugin.PinkEffects[b.OwnerClientId] = false;
             Plugin.Smiles[b.OwnerClientId] = true;
             EngineHost.RunFrames(60);
-            Assert.Equal(70f, W(face, "mouth_smile"), 0.5f);
-            ModelReplacementAPI.GetPlayerModelReplacement(b, out var body);
-            var renderers = body.replacementModel.GetComponentsInChildren<Renderer>(true);
-            foreach (var r in renderers) r.enabled = false;
-            EngineHost.RunFrames(3);
-            Assert.Equal(0f, W(face, "mouth_smile"));
-            foreach (var r in renderers) r.enabled = true;
-            EngineHost.RunFrame();
             Assert.Equal(70f, W(face, "mouth_smile"), 0.5f);
 
             // 40 m from the local player, beyond the 20 m default: 15 updates a second.

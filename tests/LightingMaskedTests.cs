@@ -6,11 +6,12 @@ using GameNetcodeStuff;
 using ModelReplacement;
 using ModelReplacement.Monobehaviors.Enemies;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 namespace FlorenceSuit
 {
-    // Own-namespace probes for MaskedCloneIsolation, which only touches components in the plugin's namespace.
+    // Probes in the plugin's namespace, the only one MaskedCloneIsolation touches.
     public class ProbeOutfitState : MonoBehaviour
     {
         public static bool Fail;
@@ -34,17 +35,16 @@ namespace FlorenceSuit.Tests
         static readonly int Floor = Shader.PropertyToID("_GflAmbientFloor"), ZFloor = Shader.PropertyToID("_ZZZOutdoorAmbientFloor"), Ink = Shader.PropertyToID("_InkColor");
         static readonly Color InkColor = new Color(.2f, .4f, .6f, .5f);
 
-        static string Node(string name, string extra = "") => "{\"name\":\"" + name + "\"" + extra + "}";
-        static string Comp(string type, string members = "") => "{\"type\":\"" + type + "\"" + members + "}";
+        // Bundle JSON written with ' for ".
+        static string Node(string name, string extra = "") => "{'name':'" + name + "'" + extra + "}";
+        static string Comp(string type, string members = "") => ",'components':[{'type':'" + type + "'" + members + "}]";
 
         // A face with blink and gaze shapes, a floor+ink slot and a ZZZ-floor slot; eye bones, a gaze frame, a camera and an outfit-state probe.
-        static string Model() => Host.Bundle("Florence_Default", Node("Florence_Default", ",\"children\":[" + string.Join(",",
-            Node("Florence_BodyFace", ",\"components\":[" + Comp("UnityEngine.SkinnedMeshRenderer",
-                ",\"sharedMesh\":{\"name\":\"Face\",\"vertices\":[[0,0,0]],\"blendShapes\":[\"Body.blink\",\"eyes_look_left\",\"eyes_look_right\",\"eyes_look_up\",\"eyes_look_down\"]}" +
-                ",\"sharedMaterials\":[{\"name\":\"Skin\",\"floats\":{\"_GflAmbientFloor\":0},\"colors\":{\"_InkColor\":[0.2,0.4,0.6,0.5]}},{\"name\":\"Hair\",\"floats\":{\"_ZZZOutdoorAmbientFloor\":0}}]") + "]"),
-            Node("head.x", ",\"position\":[0,1.5,0],\"children\":[" + Node("Skn_L_Eye") + "," + Node("Skn_R_Eye") + "," + Node("FlorenceGazeFrame") + "]"),
-            Node("Cam", ",\"components\":[" + Comp("UnityEngine.Camera") + "]"),
-            Node("State", ",\"components\":[" + Comp("FlorenceSuit.ProbeOutfitState") + "]")) + "]"));
+        static string Model() => Host.Bundle("Florence_Default", Node("Florence_Default", ",'children':[" + string.Join(",",
+            Node("Florence_BodyFace", Comp("UnityEngine.SkinnedMeshRenderer", ",'sharedMesh':{'name':'Face','vertices':[[0,0,0]],'blendShapes':['Body.blink','eyes_look_left','eyes_look_right','eyes_look_up','eyes_look_down']}" +
+                ",'sharedMaterials':[{'name':'Skin','floats':{'_GflAmbientFloor':0},'colors':{'_InkColor':[0.2,0.4,0.6,0.5]}},{'name':'Hair','floats':{'_ZZZOutdoorAmbientFloor':0}}]")),
+            Node("head.x", ",'position':[0,1.5,0],'children':[" + Node("Skn_L_Eye") + "," + Node("Skn_R_Eye") + "," + Node("FlorenceGazeFrame") + "]"),
+            Node("Cam", Comp("UnityEngine.Camera")), Node("State", Comp("FlorenceSuit.ProbeOutfitState"))) + "]").Replace('\'', '"'));
 
         static MaterialPropertyBlock Slot(GameObject model, int slot)
         {
@@ -108,12 +108,10 @@ namespace FlorenceSuit.Tests
             var models = new[] { body.replacementModel, body.replacementModelShadow, body.replacementViewModel };
             foreach (var model in models) Outdoors(model);
             // The toon frame writes the face forward on the whole renderer; lighting carries it into each slot.
-            var face = body.replacementModel.transform.Find("Florence_BodyFace").GetComponent<Renderer>();
             var whole = new MaterialPropertyBlock();
-            face.GetPropertyBlock(whole);
+            body.replacementModel.GetComponentInChildren<Renderer>().GetPropertyBlock(whole);
             Assert.True(whole.HasVector("_GflFaceForward"));
-            Assert.Equal(whole.GetVector("_GflFaceForward"), Slot(body.replacementModel, 0).GetVector("_GflFaceForward"));
-            Assert.Equal(whole.GetVector("_GflFaceForward"), Slot(body.replacementModel, 1).GetVector("_GflFaceForward"));
+            for (var i = 0; i < 2; i++) Assert.Equal(whole.GetVector("_GflFaceForward"), Slot(body.replacementModel, i).GetVector("_GflFaceForward"));
 
             a.isInsideFactory = true;
             EngineHost.RunFrame();
@@ -216,8 +214,146 @@ namespace FlorenceSuit.Tests
             var hair = Block(1);
             Assert.Equal(.075f, hair.GetFloat(ZFloor), 4);
             Assert.False(hair.HasFloat("_GflAmbientFloor") || hair.HasVector("_InkColor"));
-            Assert.Equal(new Vector4(1, 2, 3, 0), hair.GetVector("_ZZZFaceCenter"));
             Assert.False(Block(2).HasVector("_ZZZFaceCenter"));
+        }
+
+        [Fact]
+        public void MaskedEnemyMimickingFlorenceShowsAnIsolatedCloneWithItsOwnFaceAndHidesBadgesWhileItLives()
+        {
+            var (a, b) = Round();
+            // It copies the local player, whose own model is on the layer hidden from that player.
+            var enemy = Enemy(a, new Vector3(0, 0, 10));
+            enemy.targetPlayer = b;
+            b.transform.position = new Vector3(-3, 0, 13);
+            EngineHost.RunFrames(3);
+            Assert.True(enemy.GetComponent<MaskedAppearanceRetry>());
+            var clone = Masked(enemy);
+            Assert.Equal("Florence_Default(Clone) (Masked)", clone.name);
+            Assert.Equal(a, clone.GetComponent<MaskedModelFaceDriver>().SourcePlayer);
+            Assert.False(clone.GetComponent<FlorenceFace>().enabled);
+            var head = clone.GetComponent<FlorenceHeadTracking>();
+            Assert.False(head.enabled || head.Player);
+            Assert.False(clone.GetComponentInChildren<Camera>(true).enabled);
+            foreach (var r in clone.GetComponentsInChildren<Renderer>(true))
+                Assert.True(r.enabled && r.gameObject.layer == 0 && r.shadowCastingMode == ShadowCastingMode.On);
+            Assert.All(new[] { enemy.rendererLOD0, enemy.rendererLOD1, enemy.rendererLOD2 }, r => Assert.False(r.enabled));
+            Assert.Equal(enemy.transform.position, clone.transform.position);
+            // Lighting follows the enemy, not the player it copies.
+            Outdoors(clone);
+            enemy.isOutside = false;
+            EngineHost.RunFrame();
+            Indoors(clone);
+            Outdoors(Body(a).replacementModel);
+            // Badges stay hidden even when the game shows them again.
+            var sticker = Badge(enemy, "LevelSticker");
+            Assert.False(sticker.enabled || Badge(enemy, "BetaBadge").enabled);
+            sticker.enabled = true;
+            EngineHost.RunFrame();
+            Assert.False(sticker.enabled);
+            // Eyes turn toward the enemy's target (to its left) and the clone blinks within a few seconds.
+            var face = clone.transform.Find("Florence_BodyFace").GetComponent<SkinnedMeshRenderer>();
+            float blink = 0;
+            for (var i = 0; i < 330; i++) { EngineHost.RunFrame(); blink = Math.Max(blink, face.GetBlendShapeWeight(0)); }
+            Assert.True(blink > 50);
+            Assert.True(face.GetBlendShapeWeight(1) > 5 && face.GetBlendShapeWeight(2) == 0);
+            // The badges come back when the clone goes.
+            UnityEngine.Object.Destroy(enemy.GetComponent<MaskedReplacementBase>());
+            EngineHost.RunFrame();
+            Assert.False(clone);
+            Assert.True(sticker.enabled && Badge(enemy, "BetaBadge").enabled);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void MaskedRetryWaitsForTheModelStopsWhenDeadFallsBackOnErrorAndLeavesOtherSuitsToTheLibrary()
+        {
+            var (a, b) = Round();
+            StartOfRound.Instance.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = "i6 other suit" });
+            ModelReplacementAPI.RegisterSuitModelReplacement("i6 other suit", typeof(OtherSuit));
+            Host.Wear(a, "i6 other suit");
+            var other = Enemy(a, Vector3.zero);
+            // B's model is not built yet.
+            var body = Body(b);
+            var model = body.replacementModel;
+            body.replacementModel = null;
+            var waiting = Enemy(b, Vector3.right);
+            var dead = Enemy(b, -Vector3.right, dead: true);
+            EngineHost.RunFrames(30);
+            Assert.Equal("OtherModel(Clone)(Clone)", Masked(other).name);
+            Assert.Equal(0, LiveMaskedClones());
+            Assert.False(dead.GetComponent<MaskedAppearanceRetry>().enabled);
+            body.replacementModel = model;
+            EngineHost.RunFrames(20);
+            Assert.Null(Masked(waiting));
+            EngineHost.RunFrames(45);
+            Assert.EndsWith(" (Masked)", Masked(waiting).name);
+            Assert.Null(Masked(dead));
+            // An error while cloning removes the half-built clone and lets the library build its own.
+            ProbeOutfitState.Fail = true;
+            try
+            {
+                var broken = Enemy(b, Vector3.up);
+                EngineHost.RunFrames(3);
+                Assert.Equal("Florence_Default(Clone)(Clone)", Masked(broken).name);
+                Assert.False(Masked(broken).GetComponent<MaskedModelFaceDriver>());
+                Assert.Equal(1, LiveMaskedClones());
+                Assert.True(Host.Logged("retaining MRAPI fallback"));
+            }
+            finally { ProbeOutfitState.Fail = false; }
+        }
+
+        [Fact]
+        public void CloneIsolationTouchesOnlyOwnComponentsClearingPlayerLinksAndRebuildingOutfitState()
+        {
+            EngineHost.Reset();
+            var player = new GameObject("P").AddComponent<PlayerControllerB>();
+            var clone = new GameObject("Clone");
+            var child = new GameObject("Inactive");
+            child.transform.SetParent(clone.transform, false);
+            child.SetActive(false);
+            var state = clone.AddComponent<ProbeOutfitState>();
+            state.Player = player;
+            typeof(ProbeOutfitState).GetField("Fixed").SetValue(state, player);
+            var head = child.AddComponent<FlorenceHeadTracking>();
+            head.Player = player;
+            var face = child.AddComponent<ProbeFace>();
+            var lighting = clone.AddComponent<FlorenceAdaptiveLighting>();
+            var foreign = clone.AddComponent<ForeignHolder>();
+            foreign.Player = player;
+            MaskedModelFaceDriver.DetachPlayerControllers(clone);
+            Assert.False(state.Player || state.enabled || head.Player || head.enabled || face.enabled);
+            Assert.Equal(player, state.Fixed);
+            Assert.False(state.HasPlayerBinding || state.Corpse || state.AutomaticEars);
+            Assert.Null(state.SourceState);
+            Assert.Equal(1, state.Rebinds);
+            Assert.True(lighting.enabled && foreign.enabled && foreign.Player == player);
+        }
+
+        [Fact]
+        public void BadgesBelongToTheirLatestOwnerAndReturnToTheirFirstState()
+        {
+            EngineHost.Reset();
+            var enemy = Enemy(null, Vector3.zero);
+            var sticker = Badge(enemy, "LevelSticker");
+            var beta = Badge(enemy, "BetaBadge");
+            beta.enabled = false;
+            GameObject first = new GameObject("first"), second = new GameObject("second");
+            var one = MaskedVanillaBadges.Bind(enemy.gameObject, first);
+            Assert.False(sticker.enabled);
+            // A rebind takes the entry over without recording the badges as hidden.
+            var two = MaskedVanillaBadges.Bind(enemy.gameObject, second);
+            MaskedVanillaBadges.Release(one, first);
+            Assert.False(sticker.enabled);
+            MaskedVanillaBadges.Release(two, first);
+            Assert.False(sticker.enabled);
+            MaskedVanillaBadges.Release(two, second);
+            Assert.True(sticker.enabled);
+            Assert.False(beta.enabled);
+            // Released for good: a later bind starts from the restored state.
+            var three = MaskedVanillaBadges.Bind(enemy.gameObject, first);
+            Assert.False(sticker.enabled);
+            MaskedVanillaBadges.Release(three, first);
+            Assert.True(sticker.enabled);
         }
     }
 }

@@ -86,6 +86,40 @@ namespace FlorenceSuit.Tests
             Assert.Empty(EngineHost.Exceptions);
         }
 
+        [Fact]
+        public void HeadTurnIsLimitedEasesInAndKeepsOtherWrites()
+        {
+            EngineHost.Reset();
+            // Neck and head found by the DEF-spine names.
+            var root = new GameObject("Model");
+            var neck = new GameObject("DEF-spine.005").transform;
+            neck.SetParent(root.transform, false);
+            var head = new GameObject("DEF-spine.006").transform;
+            head.SetParent(neck, false);
+            head.localPosition = Vector3.up * 0.2f;
+            var tracking = root.AddComponent<FlorenceHeadTracking>();
+            int frame = 0;
+            float Aim(float yaw, float pitch, int frames = 60)
+            {
+                for (var i = 0; i < frames; i++) tracking.StepFromDirection(Quaternion.Euler(-pitch, yaw, 0f) * Vector3.forward, 0.1f, ++frame);
+                return tracking.LastCorrectionAngle;
+            }
+            tracking.StepFromDirection(Vector3.right, 1f / 60f, ++frame);
+            Assert.InRange(tracking.LastCorrectionAngle, 0.1f, 3f);
+            Assert.InRange(Aim(80f, 0f), 49.9f, 50.1f);
+            Assert.InRange(Aim(0f, 60f), 34.9f, 35.1f);
+            Assert.InRange(Aim(0f, -60f), 44.9f, 45.1f);
+            Assert.InRange(Aim(-80f, -60f), 54.9f, 55.1f);
+
+            // An animation's newer pose (a head roll) is kept and turned with; the own
+            // writes are put back before each step, so the neck keeps its 30%.
+            Aim(30f, 0f);
+            head.localRotation = Quaternion.Euler(0f, 0f, 20f);
+            Aim(30f, 0f, 5);
+            Assert.True(Quaternion.Angle(head.rotation, Quaternion.Euler(0f, 30f, 0f) * Quaternion.Euler(0f, 0f, 20f)) < 0.5f);
+            Assert.InRange(Turn(neck), 8.5f, 9.5f);
+        }
+
         static AttentionCandidate P(int key, float distance, bool speaking = true) => new AttentionCandidate(key, AttentionKind.Player, distance, speaking);
         static AttentionCandidate E(int key, float distance) => new AttentionCandidate(key, AttentionKind.Enemy, distance);
         static AttentionCandidate I(int key, float distance) => new AttentionCandidate(key, AttentionKind.Item, distance);

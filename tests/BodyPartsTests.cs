@@ -24,11 +24,8 @@ namespace FlorenceSuit.Tests
         static string T(float x, float y, float z) => FormattableString.Invariant($"[1,0,0,{x},0,1,0,{y},0,0,1,{z},0,0,0,1]");
         static string W(int bone) => "[" + bone + ",1,0,0,0,0,0,0]";
 
-        /// <summary>
-        /// Starts the plugin with the model at the cache path, gives the player a body renderer with
-        /// the named bones (which the avatar updater copies onto same-named model bones), starts a
-        /// round and puts the player in the suit.
-        /// </summary>
+        // Plugin with the model at the cache path; the player's body renderer has the named bones,
+        // whose rotations the avatar updater copies onto same-named model bones.
         static (GameObject model, PlayerControllerB player, Transform[] rig) Wear(string prefab, string node, params string[] playerBones)
         {
             Host.Start(Host.Bundle(prefab, node.Replace('\'', '"')));
@@ -157,18 +154,18 @@ namespace FlorenceSuit.Tests
             Assert.Equal(0f, weight("PelvisSmoothSpread"));
         }
 
-        // Lapel triangle (origin, across +x, toward +y) skinned to spine; the rigid anchor's last
-        // bind pose is the pin's offset from that frame. The clearance sample sits 0.025 in front of
-        // the badge's card, skinned to spine/cloth.
-        const string Tri = "'vertices':[[0,1.2,0.1],[0.1,1.2,0.1],[0,1.3,0.1]],'boneWeights':[[0,1,0,0,0,0,0,0],[0,1,0,0,0,0,0,0],[0,1,0,0,0,0,0,0]]";
+        // Lapel triangle (origin, across +x, toward +y) skinned to spine (the pin's toward point half
+        // to spine/cloth); the rigid anchor's last bind pose is the pin's offset from that frame. The
+        // clearance sample sits 0.025 in front of the badge's card, skinned to spine/cloth.
+        static readonly string Tri = "'vertices':[[0,1.2,0.1],[0.1,1.2,0.1],[0,1.3,0.1]],'boneWeights':[" + W(0) + "," + W(0) + ",";
         static string Rigid() => N("Florence_Default", "",
             N("spine", P(0, 1, 0), N("cloth")),
             N("Pin"),
             N("BadgeMount", "", N("FlorenceBadgeRigid", P(0, 0, 0.01f))),
-            N("Default_Clothes_02", C(Smr("'spine'", "'vertices':[[0,0,0]]"))),
+            N("Default_Clothes_02", C(Smr("'spine','spine/cloth'", "'vertices':[[0,0,0]]"))),
             N("Default_Jacket", C(Smr("'spine','spine/cloth'", "'vertices':[[0,0,0]]"))),
-            N("FlorenceRigidAnchor_Pin", C(Mf(Tri + ",'bindposes':[" + T(0, -1, 0) + "," + T(0, 0, 0.02f) + "]"))),
-            N("FlorenceBadgeAnchors", C(Mf(Tri + ",'bindposes':[" + T(0, -1, 0) + "," + T(0, -1, 0) + "]"))),
+            N("FlorenceRigidAnchor_Pin", C(Mf(Tri + "[0,0.5,1,0.5,0,0,0,0]],'bindposes':[" + T(0, -1, 0) + "," + T(0, -1, 0) + "," + T(0, 0, 0.02f) + "]"))),
+            N("FlorenceBadgeAnchors", C(Mf(Tri + W(0) + "],'bindposes':[" + T(0, -1, 0) + "," + T(0, -1, 0) + "]"))),
             N("FlorenceBadgeClearance", C(Mf("'vertices':[[-0.05,1.15,0.135],[0.05,1.15,0.135],[0,1.25,0.135]],'normals':[[0,0,0],[0,0,0],[0,0,0]]," +
                 "'uv':[[0.3,0.3],[0,0],[0,0]],'boneWeights':[" + W(1) + "," + W(1) + "," + W(1) + "],'bindposes':[" + T(0, -1, 0) + "," + T(0, -1, 0) + "]"))));
 
@@ -197,7 +194,14 @@ namespace FlorenceSuit.Tests
         {
             var (model, _, _) = Wear("Florence_Default", Rigid());
             var accessories = model.GetComponent<FlorenceRigidAccessories>();
-            Transform pin = Bone(model, "Pin"), spine = Bone(model, "spine");
+            Transform pin = Bone(model, "Pin"), spine = Bone(model, "spine"), cloth = Bone(model, "cloth");
+            // Blended weights: the toward point goes half of cloth's 0.2 forward, tilting the frame 45 degrees.
+            cloth.localPosition = new Vector3(0, 0, 0.2f);
+            accessories.Apply();
+            Near(new Vector3(0, 0.7071f, 0.7071f), pin.up);
+            Near(new Vector3(0, -0.7071f, 0.7071f), pin.forward);
+            Near(new Vector3(0, 1.2f - 0.01414f, 0.11414f), pin.position);
+            cloth.localPosition = Vector3.zero;
             // Mirrored across edge: forward is the triangle normal, so it turns round; up stays the toward edge.
             spine.localScale = new Vector3(-1, 1, 1);
             accessories.Apply();
@@ -241,6 +245,11 @@ namespace FlorenceSuit.Tests
             rigid.Apply();
             Assert.Equal(0.003f, rigid.MinimumCardClearance, 5);
             Near(new Vector3(0, 2.4f, 0.273f), badge.position);
+            // There the badge's own offset doubles too: clear of the cloth it sits 0.02 out.
+            cloth.localPosition = new Vector3(0, 0, -0.05f);
+            rigid.Apply();
+            Assert.Equal(0f, rigid.ClearancePush);
+            Near(new Vector3(0, 2.4f, 0.22f), badge.position);
         }
 
         // Hips with soles 0.95 m below them; the player's sole references are 0.1 m below each foot;
@@ -269,9 +278,8 @@ namespace FlorenceSuit.Tests
             Assert.Equal(0.95f, hips.position.y, 4);
             Near(new Vector3(0, 0.4f, 0.1f), region.localPosition, 1e-5f);
 
-            // Both feet drop 0.3 m: the hips follow this frame, and the body step (run from the
-            // postfix, the model having an OffsetBuilder) already sees the lowered hips, so the
-            // region lags above its rest.
+            // Both feet drop 0.3 m: the hips follow, and the body step the postfix runs next (the
+            // model has an OffsetBuilder) sees the lowered hips this frame: the region lags above rest.
             rig[0].localPosition += Vector3.down * 0.3f;
             rig[1].localPosition += Vector3.down * 0.3f;
             EngineHost.RunFrame();

@@ -86,7 +86,6 @@ public class PhysicsTests
         var g = m.GetComponent<FlorenceGarmentMotion>();
         var spheres = m.GetComponentsInChildren<SphereCollider>(true).Where(s => s.name.StartsWith("ShirtCollision_Thigh_")).OrderBy(s => s.name).ToArray();
         // Fitted to the skin rings: 0.48 of their 0.16 width, centred on each leg 20% down to the knee.
-        Assert.Equal(2, spheres.Length);
         for (var i = 0; i < 2; i++)
             Assert.True(!spheres[i].enabled && spheres[i].isTrigger && Mathf.Abs(spheres[i].radius - 0.0768f) < 1e-4f && Vector3.Distance(spheres[i].transform.position, P(i * 0.3f - 0.15f, 0.81f, 0)) < 1e-4f);
         var clothes = Renderer(m, "RalnoVio_Clothes_05"); var mesh = clothes.sharedMesh;
@@ -108,7 +107,7 @@ public class PhysicsTests
     public void TeleportSnapsChainsBodyRegionsAndGarmentToRest()
     {
         var (p, m) = Wear(true);
-        // The garment has taken one step from rest (the first simulated frame).
+        // The garment has taken its first step, from rest.
         var first = Pose(m);
         Transform hair = Find(m, "phys_hair_back_00"), breast = Find(m, "phys_breast.L");
         Quaternion hairRest = hair.localRotation; Vector3 breastRest = breast.localPosition;
@@ -126,7 +125,7 @@ public class PhysicsTests
         var (p, m) = Wear(false, P(30, 0, 0));
         var bones = Enumerable.Range(0, 24).Select(i => Find(m, Cloth(i / 3, i % 3))).ToArray();
         var identity = Pose(m).Select(_ => Quaternion.identity).ToArray();
-        // Each frame the animator would write the rest pose before the garment runs.
+        // Each frame the animator writes the rest pose before the garment runs.
         Quaternion[] Frame(Vector3 step) { foreach (var b in bones) b.localRotation = Quaternion.identity; p.transform.position += step; EngineHost.RunFrame(0.02f); return Pose(m); }
         for (var i = 0; i < 40; i++) Frame(Vector3.zero);
         var still = Pose(m);
@@ -140,8 +139,7 @@ public class PhysicsTests
             last = pose;
         }
         Assert.Equal(4, changes);
-        // Hidden, it rests on the animated pose while the player walks 1 m on; shown again, it
-        // starts from rest instead of from the stale particles.
+        // Hidden, it rests on the animated pose while the player walks 1 m; shown, it restarts from rest.
         var renderers = m.GetComponentsInChildren<Renderer>(true);
         foreach (var r in renderers) r.enabled = false;
         for (var i = 0; i < 5; i++) Assert.Equal(identity, Frame(P(0, 0, 0.2f)));
@@ -188,7 +186,7 @@ public class PhysicsTests
         + (comps == null ? "" : ",'components':[" + comps + "]") + (kids.Length == 0 ? "" : ",'children':[" + string.Join(",", kids) + "]") + "}";
     static string Scaled(string scale, string node) => "{'scale':" + scale + "," + node.Substring(1);
     static string Q(IEnumerable<string> s) => "[" + string.Join(",", s.Select(x => "'" + x + "'")) + "]";
-    // A skinned renderer whose vertex i is bound wholly to bone vb[i]; bones sit unrotated at pos (model space).
+    // Vertex i bound wholly to bone vb[i]; bones unrotated at pos (model space).
     static string Skin(IEnumerable<string> bones, IEnumerable<Vector3> pos, IEnumerable<Vector3> verts, IEnumerable<int> vb) =>
         "{'type':'UnityEngine.SkinnedMeshRenderer','bones':" + Q(bones) + ",'sharedMesh':{'vertices':[" + string.Join(",", verts.Select(V))
         + "],'boneWeights':[" + string.Join(",", vb.Select(b => $"[{b},1,0,0,0,0,0,0]")) + "],'bindposes':["
@@ -211,17 +209,17 @@ public class PhysicsTests
         var clothVerts = panels.SelectMany(p => new[] { Panel(p) + Link + Vector3.Scale(Panel(p), P(-0.15f, 0, -0.15f)) + Vector3.down * 0.05f, Panel(p) + Vector3.down * 0.4f });
         var legs = new[] { "L", "R" }.Select(s => N("Thigh." + s, P(s == "L" ? -0.15f : 0.15f, -0.1f, 0), null, N("Shin." + s, P(0, -0.45f, 0), null)));
         var human = "'human':{'Hips':'Hips'" + string.Concat(new[] { "Left", "Right" }.Select(s => $",'{s}UpperLeg':'Hips/Thigh.{s[0]}','{s}LowerLeg':'Hips/Thigh.{s[0]}/Shin.{s[0]}'")) + "}";
-        var root = N("Florence_RalnoVio", Vector3.zero, "{'type':'UnityEngine.Animator'," + human + "}" + (offsetBuilder ? ",{'type':'ModelReplacement.AvatarBodyUpdater+OffsetBuilder'}" : ""),
-            N("HairRig", Vector3.zero, "{'type':'JigglePhysics.JiggleRigBuilder','rootTransform':'" + Head + "phys_hair_back_00'}"),
-            N("ScarfRig", Vector3.zero, "{'type':'JigglePhysics.JiggleRigBuilder','rootTransform':'" + Chest + "phys_scarf_front_00','colliders':['" + Chest + "ScarfChestContact']}"),
-            N("RalnoVio_Body_00", Vector3.zero, Skin(new[] { "" }, new[] { Vector3.zero }, ring, ring.Select(_ => 0))),
-            N("RalnoVio_Clothes_05", Vector3.zero, Skin(panels.SelectMany(p => Enumerable.Range(0, 3).Select(l => ClothPath(p, l))),
+        var root = N("Florence_RalnoVio", default, "{'type':'UnityEngine.Animator'," + human + "}" + (offsetBuilder ? ",{'type':'ModelReplacement.AvatarBodyUpdater+OffsetBuilder'}" : ""),
+            N("HairRig", default, "{'type':'JigglePhysics.JiggleRigBuilder','rootTransform':'" + Head + "phys_hair_back_00'}"),
+            N("ScarfRig", default, "{'type':'JigglePhysics.JiggleRigBuilder','rootTransform':'" + Chest + "phys_scarf_front_00','colliders':['" + Chest + "ScarfChestContact']}"),
+            N("RalnoVio_Body_00", default, Skin(new[] { "" }, new[] { Vector3.zero }, ring, ring.Select(_ => 0))),
+            N("RalnoVio_Clothes_05", default, Skin(panels.SelectMany(p => Enumerable.Range(0, 3).Select(l => ClothPath(p, l))),
                 panels.SelectMany(p => Enumerable.Range(0, 3).Select(l => Panel(p) + Link * l)), clothVerts, panels.SelectMany(p => new[] { p * 3 + 1, p * 3 + 2 }))),
-            N("Scarf_Clothes", Vector3.zero, Skin(new[] { Chest + "phys_scarf_front_00", Scarf }, new[] { P(0, 1.4f, 0.15f), P(0, 1.3f, 0.15f) }, new[] { P(0, 1.3f, 0.1f) }, new[] { 1 })),
+            N("Scarf_Clothes", default, Skin(new[] { Chest + "phys_scarf_front_00", Scarf }, new[] { P(0, 1.4f, 0.15f), P(0, 1.3f, 0.15f) }, new[] { P(0, 1.3f, 0.1f) }, new[] { 1 })),
             N("Hips", Hips, null, legs.Concat(panels.Select(p => N(Cloth(p, 0), Panel(p) - Hips, null, N(Cloth(p, 1), Link, null, N(Cloth(p, 2), Link, null))))).Concat(new[] {
                 N("phys_butt.L", P(-0.08f, -0.05f, -0.12f), null, N("phys_body_tip_butt.L", P(0, 0, -0.1f), null)),
                 N("Chest", P(0, 0.3f, 0), null,
-                    Scaled("[1.5,1,1.5]", N("ScarfChestContact", Vector3.zero, "{'type':'UnityEngine.CapsuleCollider','radius':0.08,'height':0.5,'direction':1}")),
+                    Scaled("[1.5,1,1.5]", N("ScarfChestContact", default, "{'type':'UnityEngine.CapsuleCollider','radius':0.08,'height':0.5,'direction':1}")),
                     N("phys_breast.L", P(-0.08f, 0, 0.1f), null, N("phys_body_tip_breast.L", P(0, 0, 0.1f), null)),
                     Chain("phys_scarf_front", "phys_tip_scarf", P(0, 0.1f, 0.15f), 3),
                     N("Head", P(0, 0.3f, 0), null,

@@ -115,11 +115,11 @@ public class FlorenceNativeMotion:MonoBehaviour {
     }
     public static void ClearSurfaceCache() { surfaceCache.Clear(); }
     /// <summary>
-    /// Runs once; later calls return early once chains exist. The jiggle rigs are disabled here and
+    /// Runs once; later calls return early once chains or body regions exist. The jiggle rigs are disabled here and
     /// their chains are rebuilt with this component's own solver.
     /// </summary>
     public void Initialize() {
-        if (chains.Count>0) return;
+        if (chains.Count>0||bodyRegions.Count>0) return;
         gazeFrame = GetComponentsInChildren<Transform>(true).FirstOrDefault(t=>t.name=="FlorenceGazeFrame");
         foreach (Transform breast in GetComponentsInChildren<Transform>(true).Where(b => b.name.StartsWith("phys_breast.") || b.name.StartsWith("phys_butt."))) {
             Transform tip = breast.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name.StartsWith("phys_body_tip_"));

@@ -80,6 +80,20 @@ public class PhysicsTests
     }
 
     [Fact]
+    public void BodyRegionsOfAModelWithoutChainsAreBuiltOnceAndSway()
+    {
+        Host.Start(Host.Bundle("Florence_Default", N("Florence_Default", default, null, N("phys_breast.L", P(0, 1.3f, 0.1f), null, N("phys_body_tip_breast.L", P(0, 0, 0.1f), null))).Replace('\'', '"')));
+        var p = Host.Player("A", 0, Vector3.zero);
+        Host.Round(p);
+        EngineHost.RunFrame();
+        Host.Wear(p, "Florence");
+        Transform breast = Find(p.GetComponent<ModelReplacement.BodyReplacementBase>().replacementModel, "phys_breast.L");
+        Vector3 rest = breast.localPosition; float sway = 0;
+        Walk(p, Vector3.right * 0.05f, 20, () => sway = Mathf.Max(sway, Offset(breast, rest)));
+        Assert.True(sway > 0.02f);
+    }
+
+    [Fact]
     public void GarmentFitsThighSpheresLiftsTheHemOutAndPullsPanelsRoundTheRing()
     {
         var (p, m) = Wear(true);

@@ -72,7 +72,6 @@ namespace UnityEngine
         { distance = 0f; normal = Vector3.zero; return false; }
 
         internal static float MaxAbs(float a, float b) => Math.Max(Math.Abs(a), Math.Abs(b));
-        internal static Bounds FromMinMax(Vector3 min, Vector3 max) => new Bounds((min + max) * 0.5f, max - min);
     }
 
     public class SphereCollider : Collider
@@ -88,7 +87,6 @@ namespace UnityEngine
             Vector3 s = transform.lossyScale;
             c = transform.TransformPoint(m_Center); r = Math.Abs(m_Radius) * Math.Max(Math.Abs(s.x), MaxAbs(s.y, s.z));
         }
-        internal override Bounds WorldBounds() { World(out Vector3 c, out float r); return new Bounds(c, Vector3.one * (2f * r)); }
         internal override bool Intersect(Vector3 o, Vector3 d, out float t, out Vector3 n)
         { World(out Vector3 c, out float r); return Physics.RaySphere(o, d, c, r, out t, out n); }
     }
@@ -118,11 +116,6 @@ namespace UnityEngine
             float half = Math.Max(0f, Math.Abs(m_Height) * along * 0.5f - r);
             Vector3 c = transform.TransformPoint(m_Center), w = transform.TransformDirection(axis).normalized * half;
             a = c - w; b = c + w;
-        }
-        internal override Bounds WorldBounds()
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            return FromMinMax(Vector3.Min(a, b) - Vector3.one * r, Vector3.Max(a, b) + Vector3.one * r);
         }
         internal override bool Intersect(Vector3 o, Vector3 d, out float t, out Vector3 n)
         {

@@ -115,8 +115,8 @@ public class FlorenceNativeMotion:MonoBehaviour {
     }
     public static void ClearSurfaceCache() { surfaceCache.Clear(); }
     /// <summary>
-    /// Runs once; later calls return early once chains or body regions exist. The jiggle rigs are disabled here and
-    /// their chains are rebuilt with this component's own solver.
+    /// Runs once; later calls return early once chains or body regions exist. The jiggle rigs are
+    /// disabled here and their chains are rebuilt with this component's own solver.
     /// </summary>
     public void Initialize() {
         if (chains.Count>0||bodyRegions.Count>0) return;

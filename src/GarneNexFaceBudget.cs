@@ -14,8 +14,7 @@ public struct GarneNexFaceBudget
     public bool Begin(Component owner, ref float dt, out bool hidden)
     {
         hidden = false;
-        // Cached once found; looked up again while missing, destroyed or on another object.
-        if (!lod || !owner || lod.gameObject != owner.gameObject) lod = owner ? owner.GetComponent<GarneNexLod>() : null;
+        lod = GarneNexLod.Of(owner, lod);
         if (!lod) { accumulated = 0f; return true; }
         if (lod.Hidden)
         {

@@ -21,6 +21,10 @@ public class GarneNexLod : MonoBehaviour
         return lod;
     }
 
+    /// <summary>The owner's GarneNexLod: the cached one while it lives on the owner's object, else looked up again.</summary>
+    internal static GarneNexLod Of(Component owner, GarneNexLod cached) =>
+        cached && owner && cached.gameObject == owner.gameObject ? cached : owner ? owner.GetComponent<GarneNexLod>() : null;
+
     /// <summary>True when no renderer under the model is enabled, active and drawn other than shadows-only.</summary>
     public bool Hidden
     {

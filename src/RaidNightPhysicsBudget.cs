@@ -36,7 +36,7 @@ public sealed class RaidNightPhysicsBudget
     /// <summary>True when this frame should be simulated, with elapsed set to the time to simulate.</summary>
     public bool Begin(ref float elapsed)
     {
-        if (!lod || !owner || lod.gameObject != owner.gameObject) lod = owner ? owner.GetComponent<GarneNexLod>() : null;
+        lod = GarneNexLod.Of(owner, lod);
         if (!lod) { accumulated = 0f; return Resume(); }
         if (lod.Hidden)
         {

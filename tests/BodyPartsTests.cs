@@ -253,16 +253,13 @@ namespace FlorenceSuit.Tests
         }
 
         // Hips with soles 0.95 m below them; the player's sole references are 0.1 m below each foot;
-        // a body region under the hips shows when the body step runs (with a hair chain, as models
-        // have); an OffsetBuilder on the root.
+        // a body region under the hips shows when the body step runs; an OffsetBuilder on the root.
         static string Feet() => N("Florence_Default",
-            C(Human("'Hips':'hips'"), "{'type':'ModelReplacement.AvatarBodyUpdater+OffsetBuilder'}",
-                "{'type':'JigglePhysics.JiggleRigBuilder','rootTransform':'hips/phys_hair_a_00'}"),
+            C(Human("'Hips':'hips'"), "{'type':'ModelReplacement.AvatarBodyUpdater+OffsetBuilder'}"),
             N("hips", P(0, 1, 0),
                 N("leg.L", P(0.1f, -0.5f, 0), N("FlorenceSole.L", P(0, -0.45f, 0))),
                 N("leg.R", P(-0.1f, -0.5f, 0), N("FlorenceSole.R", P(0, -0.45f, 0))),
-                N("phys_breast.L", P(0, 0.4f, 0.1f), N("phys_body_tip_L", P(0, 0, 0.1f))),
-                N("phys_hair_a_00", P(0, 0.7f, 0), N("phys_hair_a_01", P(0, -0.1f, 0)))),
+                N("phys_breast.L", P(0, 0.4f, 0.1f), N("phys_body_tip_L", P(0, 0, 0.1f)))),
             N("EmployeeSoleReference.L", P(0, -0.1f, 0)), N("EmployeeSoleReference.R", P(0, -0.1f, 0)));
 
         [Fact]

@@ -189,9 +189,10 @@ public class FlorenceNativeMotion:MonoBehaviour {
             // gets its own dynamic copy, which CorrectHairSurface rewrites.
             if(isHair||data.moving.Length==0) continue;
             Mesh mesh=Object.Instantiate(data.source); mesh.name=data.source.name+" (Florence source physics contacts)"; mesh.MarkDynamic(); renderer.sharedMesh=mesh;
-            Collider[] contacts=GetComponentsInChildren<JiggleRigBuilder>(true).Where(rig=>rig.GetRootTransform().name.StartsWith("phys_hair")==isHair).SelectMany(rig=>rig.colliders).Where(c=>c&&(c is SphereCollider||c is CapsuleCollider)).Distinct().ToArray();
+            Collider[] contacts=GetComponentsInChildren<JiggleRigBuilder>(true).Where(rig=>rig.GetRootTransform()&&rig.GetRootTransform().name.StartsWith("phys_hair")==isHair).SelectMany(rig=>rig.colliders).Where(c=>c&&(c is SphereCollider||c is CapsuleCollider)).Distinct().Where(contactIndices.ContainsKey).ToArray();
             Transform[] bones=renderer.bones; int[][] perBone=new int[bones.Length][];
-            // A vertex is tested only against contacts of chains that contain one of its bones.
+            // A vertex is tested only against contacts of chains that contain one of its bones, so
+            // colliders of rigs that built no chain are left out above.
             // Contacts of hair rigs are excluded for non-hair meshes.
             for(int bi=0;bi<bones.Length;bi++) perBone[bi]=chains.Where(chain=>chain.bones.Contains(bones[bi])).SelectMany(chain=>chain.contacts).Select(contact=>System.Array.IndexOf(contacts,contact)).Where(index=>index>=0).Distinct().ToArray();
             int[][] vertexContacts=data.moving.Select(index=>{BoneWeight w=data.weights[index];return new[]{w.boneIndex0,w.boneIndex1,w.boneIndex2,w.boneIndex3}.SelectMany(bi=>perBone[bi]).Distinct().ToArray();}).ToArray();

@@ -80,9 +80,15 @@ public class PhysicsTests
     }
 
     [Fact]
-    public void BodyRegionsOfAModelWithoutChainsAreBuiltOnceAndSway()
+    public void BodyRegionsOfAModelWithoutChainsAreBuiltOnceAndSwayBesideRigsThatBuildNone()
     {
-        Host.Start(Host.Bundle("Florence_Default", N("Florence_Default", default, null, N("phys_breast.L", P(0, 1.3f, 0.1f), null, N("phys_body_tip_breast.L", P(0, 0, 0.1f), null))).Replace('\'', '"')));
+        // A scarf rig too short to simulate owns a collider and skins a cloth vertex; another rig has no root.
+        Host.Start(Host.Bundle("Florence_Default", N("Florence_Default", default, null, N("phys_breast.L", P(0, 1.3f, 0.1f), null, N("phys_body_tip_breast.L", P(0, 0, 0.1f), null)),
+            N("ShortRig", default, "{'type':'JigglePhysics.JiggleRigBuilder','rootTransform':'phys_scarf_side_00','colliders':['SideContact']}"),
+            N("LooseRig", default, "{'type':'JigglePhysics.JiggleRigBuilder'}"),
+            N("SideContact", P(0.2f, 1.2f, 0), "{'type':'UnityEngine.SphereCollider','radius':0.05}"),
+            N("phys_scarf_side_00", P(0.2f, 1.3f, 0), null, N("phys_tip_scarf", Down, null)),
+            N("Side_Clothes", default, Skin(new[] { "phys_scarf_side_00" }, new[] { P(0.2f, 1.3f, 0) }, new[] { P(0.2f, 1.25f, 0) }, new[] { 0 }))).Replace('\'', '"')));
         var p = Host.Player("A", 0, Vector3.zero);
         Host.Round(p);
         EngineHost.RunFrame();
@@ -91,6 +97,7 @@ public class PhysicsTests
         Vector3 rest = breast.localPosition; float sway = 0;
         Walk(p, Vector3.right * 0.05f, 20, () => sway = Mathf.Max(sway, Offset(breast, rest)));
         Assert.True(sway > 0.02f);
+        Assert.Empty(EngineHost.Exceptions);
     }
 
     [Fact]

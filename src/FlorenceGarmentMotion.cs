@@ -200,8 +200,9 @@ public class FlorenceGarmentMotion : MonoBehaviour
 
     public bool Initialize()
     {
-        // Already built, so repeated calls from Start, Attach and Step are cheap.
-        if (bones != null) return true;
+        // Already built, so repeated calls from Start, Attach and Step are cheap. contactSlots is
+        // set near the end, so a call that threw part way builds again.
+        if (contactSlots != null) return true;
         Transform[] all = GetComponentsInChildren<Transform>();
         if (!all.Any(t => t.name == "DEF-florence.cloth.00.00")) return false;
         boneCount = all.Any(t => t.name == "DEF-florence.waist.00") ? 4 : 3;

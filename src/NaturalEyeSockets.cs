@@ -108,8 +108,9 @@ namespace FlorenceSuit
             // Stores the look frame relative to the head, so Forward and Up follow head animation
             // later.
             if (Head) HeadToLook = Quaternion.Inverse(Head.rotation) * (frame ? frame.rotation : transform.rotation);
-            // Stays false without a head bone, so every later call searches again.
-            Captured = Head;
+            // Set even without a head bone, so the neutrals are read once; Forward and Up then
+            // follow the model's own transform.
+            Captured = true;
         }
         public Vector3 Forward { get { return Head ? Head.rotation * HeadToLook * Vector3.forward : transform.forward; } }
         public Vector3 Up { get { return Head ? Head.rotation * HeadToLook * Vector3.up : transform.up; } }

@@ -88,7 +88,11 @@ namespace FlorenceSuit
                 // Same player and same source model already cloned, so the existing clone is kept
                 // instead of being rebuilt every retry.
                 if (owner && owner.SourcePlayer == __0 && owner.SourceModel == body.replacementModel) return false;
-                clone = UnityEngine.Object.Instantiate(body.replacementModel);
+                // Cloned under an inactive holder, so the copies neither wake nor enable before
+                // they are detached.
+                var holder = new GameObject("Florence masked clone holder"); holder.SetActive(false);
+                clone = UnityEngine.Object.Instantiate(body.replacementModel, holder.transform);
+                clone.SetActive(false); clone.transform.SetParent(null); UnityEngine.Object.Destroy(holder);
                 clone.name = body.replacementModel.name + " (Masked)";
                 clone.transform.localPosition = Vector3.zero;
                 // Must run before the clone is activated, or its copied components would keep

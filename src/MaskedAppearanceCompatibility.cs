@@ -273,10 +273,10 @@ namespace FlorenceSuit
                 Set(face, face.Blink, blink);
                 // Gaze degrees map onto weights against the same limits NaturalEyeMath uses: 12
                 // degrees of yaw gives weight 20, and 7 degrees up or 9 degrees down gives 15.
-                Set(face, face.Left, Mathf.Max(0f, -gaze.x / 12f) * 20f);
-                Set(face, face.Right, Mathf.Max(0f, gaze.x / 12f) * 20f);
-                Set(face, face.Up, Mathf.Max(0f, -gaze.y / 7f) * 15f);
-                Set(face, face.Down, Mathf.Max(0f, gaze.y / 9f) * 15f);
+                Set(face, face.Left, Mathf.Max(0f, -gaze.x / NaturalEyeMath.YawLimit) * NaturalEyeMath.MorphHorizontal);
+                Set(face, face.Right, Mathf.Max(0f, gaze.x / NaturalEyeMath.YawLimit) * NaturalEyeMath.MorphHorizontal);
+                Set(face, face.Up, Mathf.Max(0f, -gaze.y / NaturalEyeMath.UpLimit) * NaturalEyeMath.MorphVertical);
+                Set(face, face.Down, Mathf.Max(0f, gaze.y / NaturalEyeMath.DownLimit) * NaturalEyeMath.MorphVertical);
             }
         }
     }

@@ -582,10 +582,10 @@ namespace FlorenceSuit
             y = eye.y;
             // Negative x looks left and negative y looks up. Each side uses its own divisor, and
             // Weight clamps the result at 100.
-            Weight(left, Mathf.Max(0, -x / 12) * 20);
-            Weight(right, Mathf.Max(0, x / 12) * 20);
-            Weight(up, Mathf.Max(0, -y / 7) * 15);
-            Weight(down, Mathf.Max(0, y / 9) * 15);
+            Weight(left, Mathf.Max(0, -x / NaturalEyeMath.YawLimit) * NaturalEyeMath.MorphHorizontal);
+            Weight(right, Mathf.Max(0, x / NaturalEyeMath.YawLimit) * NaturalEyeMath.MorphHorizontal);
+            Weight(up, Mathf.Max(0, -y / NaturalEyeMath.UpLimit) * NaturalEyeMath.MorphVertical);
+            Weight(down, Mathf.Max(0, y / NaturalEyeMath.DownLimit) * NaturalEyeMath.MorphVertical);
             // The blink timer keeps running when blinking is off in config; that setting only
             // zeroes the weight.
             if (Time.time >= nextBlink) { blinkStarted = Time.time; nextBlink = Time.time + UnityEngine.Random.Range(2.5f, 6f); }

@@ -63,7 +63,7 @@ namespace FlorenceSuit
             // pose; pitch is y and yaw is x.
             var clamped = parentLook * Quaternion.Euler(angles.y, angles.x, 0f) * Quaternion.Inverse(parentLook) * neutral;
             // Caps the total turn from neutral at 12 degrees even when yaw and pitch combine.
-            eye.localRotation = Quaternion.RotateTowards(neutral, clamped, YawLimit);
+            eye.localRotation = Quaternion.RotateTowards(neutral, clamped, SocketLimit);
         }
     }
 
@@ -116,7 +116,7 @@ namespace FlorenceSuit
         public Vector3 Up { get { return Head ? Head.rotation * HeadToLook * Vector3.up : transform.up; } }
         private static void Limit(Transform eye, Quaternion neutral)
         {
-            if (eye) eye.localRotation = Quaternion.RotateTowards(neutral, eye.localRotation, NaturalEyeMath.YawLimit);
+            if (eye) eye.localRotation = Quaternion.RotateTowards(neutral, eye.localRotation, NaturalEyeMath.SocketLimit);
         }
         /// <summary>
         /// Clamps the eyes after animation each frame, since animation may rotate them past the

@@ -300,10 +300,9 @@ namespace FlorenceSuit
             // is pink, and a version byte of 2.
             using var writer = new FastBufferWriter(10, Unity.Collections.Allocator.Temp);
             writer.WriteValueSafe(owner);
-            byte value = (byte)((smile ? 1 : 0) | (pink ? 2 : 0));
-            writer.WriteValueSafe(value);
-            value = 2;
-            writer.WriteValueSafe(value);
+            byte flags = (byte)((smile ? 1 : 0) | (pink ? 2 : 0));
+            writer.WriteValueSafe(flags);
+            writer.WriteValueSafe((byte)2);
             // The server relays to every connected client except itself; a client sends only to
             // the server.
             if (smileManager.IsServer)
@@ -319,20 +318,20 @@ namespace FlorenceSuit
             // Ignores short packets, wrong versions and flag values above 3.
             if (!reader.TryBeginRead(10) || !smileManager) return;
             reader.ReadValueSafe(out ulong owner);
-            reader.ReadValueSafe(out byte smile);
+            reader.ReadValueSafe(out byte flags);
             reader.ReadValueSafe(out byte version);
-            if (version != 2 || smile > 3) return;
+            if (version != 2 || flags > 3) return;
             if (smileManager.IsServer)
             {
                 // The server accepts a client's flags only for that client's own id, stores them
                 // and relays them to all clients. Clients accept only packets that come from the
                 // server.
                 if (sender == NetworkManager.ServerClientId || owner != sender) return;
-                Smiles[owner] = (smile & 1) != 0;
-                PinkEffects[owner] = (smile & 2) != 0;
-                SendExpression(owner, (smile & 1) != 0, (smile & 2) != 0);
+                Smiles[owner] = (flags & 1) != 0;
+                PinkEffects[owner] = (flags & 2) != 0;
+                SendExpression(owner, (flags & 1) != 0, (flags & 2) != 0);
             }
-            else if (sender == NetworkManager.ServerClientId) { Smiles[owner] = (smile & 1) != 0; PinkEffects[owner] = (smile & 2) != 0; }
+            else if (sender == NetworkManager.ServerClientId) { Smiles[owner] = (flags & 1) != 0; PinkEffects[owner] = (flags & 2) != 0; }
         }
     }
 

@@ -206,7 +206,7 @@ namespace FlorenceSuit
 
         IEnumerator LoadModels()
         {
-            var bundleStream = typeof(Plugin).Assembly.GetManifestResourceStream("FlorenceSuit.florencesuits");
+            var bundleStream = typeof(Plugin).Assembly.GetManifestResourceStream(FlorenceAssets.ResourceName);
             if (bundleStream is null) throw new InvalidOperationException("Missing embedded Florence model resource.");
             var modelsCache = new FlorenceBundleCache();
             // Waits for the bundle cache to finish loading, using a folder under BepInEx's cache

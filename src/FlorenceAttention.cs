@@ -97,9 +97,9 @@ namespace FlorenceSuit
             if (!target) { return false; }
             PlayerControllerB talker = target as PlayerControllerB;
             if ((talker != null && (!talker.isPlayerControlled || talker.isPlayerDead)) ||
-                ((target as EnemyAI) != null && ((EnemyAI)target).isEnemyDead) ||
-                ((target as GrabbableObject) != null && (((GrabbableObject)target).isHeld ||
-                ((GrabbableObject)target).isPocketed || ((GrabbableObject)target).isHeldByEnemy)))
+                (target is EnemyAI targetEnemy && targetEnemy.isEnemyDead) ||
+                (target is GrabbableObject targetItem && (targetItem.isHeld ||
+                targetItem.isPocketed || targetItem.isHeldByEnemy)))
             {
                 target = null;
                 selection.Reset();

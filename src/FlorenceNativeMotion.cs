@@ -361,7 +361,7 @@ public class FlorenceNativeMotion:MonoBehaviour {
             Vector3 center=transform.TransformPoint(sphere.center);
             return Bounded(new Contact { center=center,end=center,radius=sphere.radius*Mathf.Max(Mathf.Abs(scale.x),Mathf.Abs(scale.y),Mathf.Abs(scale.z))+padding });
         }
-        CapsuleCollider capsule=((CapsuleCollider)collider);
+        CapsuleCollider capsule=(CapsuleCollider)collider;
         Vector3 axis=capsule.direction==0?Vector3.right:capsule.direction==1?Vector3.up:Vector3.forward;
         float along=capsule.direction==0?Mathf.Abs(scale.x):capsule.direction==1?Mathf.Abs(scale.y):Mathf.Abs(scale.z);
         float side=capsule.direction==0?Mathf.Max(Mathf.Abs(scale.y),Mathf.Abs(scale.z)):capsule.direction==1?Mathf.Max(Mathf.Abs(scale.x),Mathf.Abs(scale.z)):Mathf.Max(Mathf.Abs(scale.x),Mathf.Abs(scale.y));

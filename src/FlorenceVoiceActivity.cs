@@ -44,15 +44,15 @@ namespace FlorenceSuit
                 }
             }
             object raw = FlorenceFace.Read(state, "IsSpeaking");
-            bool speaking = raw is bool && (bool)raw;
+            bool speaking = raw is bool isSpeaking && isSpeaking;
             raw = FlorenceFace.Read(state, "IsConnected");
             // A disconnected state never counts as speaking, even when a stale speaking flag is
             // left set.
-            if (raw is bool && !(bool)raw) { return false; }
+            if (raw is bool connected && !connected) { return false; }
             raw = FlorenceFace.Read(state, "Amplitude");
             // With an amplitude present, speech needs at least 0.002 to count, which filters out
             // near-silent frames.
-            return raw is float ? FlorenceAttentionSelection.ActiveSpeech(speaking, (float)raw) : speaking;
+            return raw is float amplitude ? FlorenceAttentionSelection.ActiveSpeech(speaking, amplitude) : speaking;
         }
     }
 }

@@ -52,19 +52,19 @@ public class FlorenceChestCorrectives : MonoBehaviour {
 		foreach (var r in GetComponentsInChildren<SkinnedMeshRenderer>(true)) {
 			if (!r.sharedMesh ||
 				r.sharedMesh.GetBlendShapeIndex(ShapeName(0, 0, 0)) < 0) continue;
-			var p = new int[12];
+			var shapes = new int[12];
 			for (int side = 0; side < 2; side++)
 				for (int axis = 0; axis < 3; axis++)
 					for (int sign = 0; sign < 2; sign++) {
 						// Slot layout is side*6 + axis*2 + sign, e.g. right Y negative = 6+2+1 =
 						// 9.
-						int po = side * 6 + axis * 2 + sign;
-						p[po] = r.sharedMesh.GetBlendShapeIndex(
+						int slot = side * 6 + axis * 2 + sign;
+						shapes[slot] = r.sharedMesh.GetBlendShapeIndex(
 							ShapeName(side, axis, sign));
-						if (p[po] < 0) return false;
+						if (shapes[slot] < 0) return false;
 					}
 			skins.Add(r);
-			ids.Add(p);
+			ids.Add(shapes);
 		}
 		cloth = skins.ToArray();
 		indices = ids.ToArray();
@@ -85,16 +85,16 @@ public class FlorenceChestCorrectives : MonoBehaviour {
 			Vector3 displacement = breast[side].localPosition - rest[side];
 			for (int axis = 0; axis < 3; axis++)
 				for (int sign = 0; sign < 2; sign++) {
-					int po = side * 6 + axis * 2 + sign;
+					int slot = side * 6 + axis * 2 + sign;
 					float value = Mathf.Clamp(
 						displacement[axis] * (sign == 0 ? 1f : -1f) /
 						travel[side][axis] * 100f, 0f, 100f);
 					if (value < 0.001f) value = 0f;
 					for (int i = 0; i < cloth.Length; i++) {
 						if (!cloth[i] ||
-							Mathf.Abs(previous[i][po] - value) <= 0.0001f) continue;
-						cloth[i].SetBlendShapeWeight(indices[i][po], value);
-						previous[i][po] = value;
+							Mathf.Abs(previous[i][slot] - value) <= 0.0001f) continue;
+						cloth[i].SetBlendShapeWeight(indices[i][slot], value);
+						previous[i][slot] = value;
 					}
 				}
 		}

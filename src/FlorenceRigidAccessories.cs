@@ -26,9 +26,9 @@ namespace FlorenceSuit {
             if (attachments != null) return;
             // Anchors are skinned against this clothing renderer's bones; without it no
             // attachments are built and Apply does nothing.
-            var taps = GetComponentsInChildren<SkinnedMeshRenderer>(true).FirstOrDefault(r => r.name == "Default_Clothes_02");
-            if (!taps) { attachments = new Attachment[0]; return; }
-            skinBones = taps.bones;
+            var clothes = GetComponentsInChildren<SkinnedMeshRenderer>(true).FirstOrDefault(r => r.name == "Default_Clothes_02");
+            if (!clothes) { attachments = new Attachment[0]; return; }
+            skinBones = clothes.bones;
             var transforms = GetComponentsInChildren<Transform>(true);
             var discovered = new List<Attachment>();
             foreach (var filter in GetComponentsInChildren<MeshFilter>(true).Where(f => f.name.StartsWith("FlorenceRigidAnchor_"))) {

@@ -125,10 +125,10 @@ namespace FlorenceSuit {
             if (clearanceVertices != null && clearanceVertices.Length % 3 == 0 &&
                 cardPoints.Length == clearanceVertices.Length &&
                 clearanceBary.Length == clearanceVertices.Length) {
-                var normal2 = normal.normalized;
+                var outward = normal.normalized;
                 // The normal is flipped to face the model's forward, so positive clearance means
                 // the card lies in front of the cloth.
-                if (Vector3.Dot(normal2, transform.forward) < 0f) normal2 = -normal2;
+                if (Vector3.Dot(outward, transform.forward) < 0f) outward = -outward;
                 var worldFromLocal = badge.localToWorldMatrix;
                 for (var index = 0; index < clearanceVertices.Length; index += 3) {
                     var bary = clearanceBary[index];
@@ -137,14 +137,14 @@ namespace FlorenceSuit {
                         ClearancePoint(index + 2) * (1f - bary.x - bary.y);
                     MinimumCardClearance = Mathf.Min(MinimumCardClearance,
                         Vector3.Dot(worldFromLocal.MultiplyPoint3x4(cardPoints[index]) - triangle,
-                            normal2));
+                            outward));
                 }
                 // Example: at scale 2 the card must sit at least 0.003 units in front of every
                 // sample.
                 var requiredClearance = 0.0015f * Mathf.Abs(transform.lossyScale.x);
                 // The badge is only ever pushed outward, never pulled in when already clear.
                 ClearancePush = Mathf.Max(0f, requiredClearance - MinimumCardClearance);
-                badge.position += normal2 * ClearancePush;
+                badge.position += outward * ClearancePush;
                 // Reports the clearance after the push, which then equals the required value
                 // whenever a push occurred.
                 MinimumCardClearance += ClearancePush;

@@ -121,10 +121,10 @@ public class FlorenceNativeMotion:MonoBehaviour {
     public void Initialize() {
         if (chains.Count>0||bodyRegions.Count>0) return;
         gazeFrame = GetComponentsInChildren<Transform>(true).FirstOrDefault(t=>t.name=="FlorenceGazeFrame");
-        foreach (Transform breast in GetComponentsInChildren<Transform>(true).Where(b => b.name.StartsWith("phys_breast.") || b.name.StartsWith("phys_butt."))) {
-            Transform tip = breast.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name.StartsWith("phys_body_tip_"));
-            if (tip) bodyRegions.Add(new BodyRegion { bone = breast, tip = tip, rest = breast.localPosition,
-                breast = breast.name.StartsWith("phys_breast.") });
+        foreach (Transform bone in GetComponentsInChildren<Transform>(true).Where(b => b.name.StartsWith("phys_breast.") || b.name.StartsWith("phys_butt."))) {
+            Transform tip = bone.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name.StartsWith("phys_body_tip_"));
+            if (tip) bodyRegions.Add(new BodyRegion { bone = bone, tip = tip, rest = bone.localPosition,
+                breast = bone.name.StartsWith("phys_breast.") });
         }
         foreach (JiggleRigBuilder rig in GetComponentsInChildren<JiggleRigBuilder>(true)) {
             rig.enabled = false;

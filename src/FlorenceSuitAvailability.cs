@@ -14,11 +14,11 @@ public static class FlorenceSuitAvailability
     {
         // Runs after More_Suits adds its suits and before the suit terminal and paging mods read
         // the list, so those mods see the Florence entries.
-        var priority = new HarmonyMethod(
+        var prefix = new HarmonyMethod(
             typeof(FlorenceSuitAvailability), nameof(BeforeStart)) { priority = Priority.Low };
-        priority.after = new[] { "x753.More_Suits" };
-        priority.before = new[] { "com.github.darmuh.suitsTerminal", "darmuh.suitsTerminal", "TooManySuits" };
-        harmony.Patch(AccessTools.Method(typeof(StartOfRound), "Start"), prefix: priority);
+        prefix.after = new[] { "x753.More_Suits" };
+        prefix.before = new[] { "com.github.darmuh.suitsTerminal", "darmuh.suitsTerminal", "TooManySuits" };
+        harmony.Patch(AccessTools.Method(typeof(StartOfRound), "Start"), prefix: prefix);
     }
 
     static void BeforeStart(StartOfRound __instance)

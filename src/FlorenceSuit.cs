@@ -10,7 +10,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using ModelReplacement;
 using UnityEngine;
-using UnityEngine.Animations;
 using UnityEngine.Rendering;
 
 namespace FlorenceSuit

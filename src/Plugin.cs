@@ -23,7 +23,6 @@ using HarmonyLib;
 using ModelReplacement;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.SocialPlatforms;
 using Key = UnityEngine.InputSystem.Key;
 using UnityEngine.InputSystem;
 

@@ -1,12 +1,6 @@
 // Stand-in for UnityEngine's Animator, Avatar and humanoid bone ids, written for this plugin's tests; not the engine.
 using System;
 
-namespace UnityEngine.Animations
-{
-    // src imports this namespace (using directive only); a namespace must hold a type to be imported.
-    [Flags] public enum Axis { None = 0, X = 1, Y = 2, Z = 4 }
-}
-
 namespace UnityEngine
 {
     public enum HumanBodyBones

@@ -660,9 +660,3 @@ namespace UnityEngine
         }
     }
 }
-
-namespace UnityEngine.SocialPlatforms
-{
-    // The plugin imports this namespace and uses none of it.
-    static class NamespacePlaceholder { }
-}

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FlorenceSuit.Tests
 {
-    // Jobs 6 (head tracking and attention) and 7 (eye sockets), and the rules they rest on.
+    // Head tracking and attention, and the eye sockets, and the rules they rest on.
     public class AttentionEyeTests
     {
         static string Node(string name, string position, string rest = "") =>

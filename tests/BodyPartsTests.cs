@@ -1,4 +1,4 @@
-// Jobs 10-14 (issue 5): secondary motion, pelvis and chest correctives, rigid accessories and the
+// Secondary motion, pelvis and chest correctives, rigid accessories and the
 // badge, foot alignment after the avatar pose, ink outlines and the toon frame; each run from the
 // start through the plugin's own joins, then the rules they rest on.
 using System;

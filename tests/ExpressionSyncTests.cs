@@ -1,4 +1,4 @@
-// Job 5: the F8/F9 expression keys and their sync over the stand-in Netcode. One plugin runs in the
+// The F8/F9 expression keys and their sync over the stand-in Netcode. One plugin runs in the
 // process; the test plays the other peers through their own managers and handlers.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
-// Issue 6: adaptive lighting for models, view models and corpses (job 15) and masked enemies that
-// mimic a Florence player (job 16), run from the start, plus the rules they rest on.
+// Adaptive lighting for models, view models and corpses, and masked enemies that mimic a
+// Florence player, run from the start, plus the rules they rest on.
 using System;
 using System.Linq;
 using GameNetcodeStuff;

@@ -1,5 +1,5 @@
-// Jobs 8 and 9 and the physics LOD: hair, cloth chains and body regions (FlorenceNativeMotion),
-// the RalnoVio garment panels (FlorenceGarmentMotion) and RaidNightPhysicsBudget.
+// Hair, cloth chains and body regions (FlorenceNativeMotion),
+// the RalnoVio garment panels (FlorenceGarmentMotion) and the physics LOD (RaidNightPhysicsBudget).
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Jobs 2-4 of issue 3 (suit list, wearing a suit, the face) and the face budget, through the
+// The suit list, wearing a suit and the face, and the face budget, through the
 // program's own joins, plus the rules they rest on.
 using System.Linq;
 using GameNetcodeStuff;

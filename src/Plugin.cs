@@ -54,11 +54,11 @@ namespace FlorenceSuit
         public void Initialize()
         {
             if (bones is object) return;
-            bones = base.GetComponentsInChildren<Transform>().Where(t => t.name == "DEF-breast.L" || t.name == "DEF-breast.R" || t.name == "DEF-ass.L" || t.name == "DEF-ass.R").ToArray();
+            bones = GetComponentsInChildren<Transform>().Where(t => t.name == "DEF-breast.L" || t.name == "DEF-breast.R" || t.name == "DEF-ass.L" || t.name == "DEF-ass.R").ToArray();
             rest = bones.Select(t => t.localPosition).ToArray();
             positions = bones.Select(t => t.position).ToArray();
             velocities = new Vector3[bones.Length];
-            var renderers = base.GetComponentsInChildren<SkinnedMeshRenderer>();
+            var renderers = GetComponentsInChildren<SkinnedMeshRenderer>();
             // Height is the vertical span of all skinned renderer bounds, or 1.33 when there are
             // none. For example, a height of 1.6 gives a limit of about 0.019.
             var height = renderers.Length == 0 ? 1.33f : renderers.Max(r => r.bounds.max.y) - renderers.Min(r => r.bounds.min.y);
@@ -187,19 +187,19 @@ namespace FlorenceSuit
         void Awake()
         {
             // Called before any config is bound.
-            GarneNexPerformance.Install(base.Config, base.Logger);
-            Eyes = base.Config.Bind("Face", "EyeTracking", true, "Eyes follow the nearby attention target.");
-            HeadTracking = base.Config.Bind("Face", "HeadTracking", true, "Smoothly look toward nearby talking players, then visible enemies or items.");
-            TalkingPlayersRange = base.Config.Bind("Attention", "TalkingPlayersRange", 8f, new ConfigDescription("Maximum distance in metres for a talking player.", new AcceptableValueRange<float>(1f, 30f)));
-            EnemiesRange = base.Config.Bind("Attention", "EnemiesRange", 6f, new ConfigDescription("Maximum distance in metres for a visible enemy.", new AcceptableValueRange<float>(1f, 30f)));
-            ItemsRange = base.Config.Bind("Attention", "ItemsRange", 3f, new ConfigDescription("Maximum distance in metres for an unheld item.", new AcceptableValueRange<float>(.5f, 15f)));
-            SpeechPauseHold = base.Config.Bind("Attention", "SpeechPauseHold", 1.2f, new ConfigDescription("Seconds to retain a speaker through a pause.", new AcceptableValueRange<float>(0f, 5f)));
-            Mouth = base.Config.Bind("Face", "SpeechMouth", true, "Animate the mouth from transmitted voice amplitude.");
-            Blink = base.Config.Bind("Face", "Blinking", true, "Periodically blink.");
-            VoiceGain = base.Config.Bind("Face", "VoiceGain", 18f, "Mouth sensitivity; increase if movement is too small.");
-            SmileKey = base.Config.Bind("Expression", "SmileToggleKey", Key.F8, "Toggle your Florence smile independently of speech.");
-            PinkKey = base.Config.Bind("Expression", "PinkEyesGrinToggleKey", Key.F9, "Toggle glowing pink eyes and the toothy grin. Starts off.");
-            SmileStrength = base.Config.Bind("Expression", "SmileStrength", 70f, "Smile expression strength, 0 to 100. Smiling starts off.");
+            GarneNexPerformance.Install(Config, Logger);
+            Eyes = Config.Bind("Face", "EyeTracking", true, "Eyes follow the nearby attention target.");
+            HeadTracking = Config.Bind("Face", "HeadTracking", true, "Smoothly look toward nearby talking players, then visible enemies or items.");
+            TalkingPlayersRange = Config.Bind("Attention", "TalkingPlayersRange", 8f, new ConfigDescription("Maximum distance in metres for a talking player.", new AcceptableValueRange<float>(1f, 30f)));
+            EnemiesRange = Config.Bind("Attention", "EnemiesRange", 6f, new ConfigDescription("Maximum distance in metres for a visible enemy.", new AcceptableValueRange<float>(1f, 30f)));
+            ItemsRange = Config.Bind("Attention", "ItemsRange", 3f, new ConfigDescription("Maximum distance in metres for an unheld item.", new AcceptableValueRange<float>(.5f, 15f)));
+            SpeechPauseHold = Config.Bind("Attention", "SpeechPauseHold", 1.2f, new ConfigDescription("Seconds to retain a speaker through a pause.", new AcceptableValueRange<float>(0f, 5f)));
+            Mouth = Config.Bind("Face", "SpeechMouth", true, "Animate the mouth from transmitted voice amplitude.");
+            Blink = Config.Bind("Face", "Blinking", true, "Periodically blink.");
+            VoiceGain = Config.Bind("Face", "VoiceGain", 18f, "Mouth sensitivity; increase if movement is too small.");
+            SmileKey = Config.Bind("Expression", "SmileToggleKey", Key.F8, "Toggle your Florence smile independently of speech.");
+            PinkKey = Config.Bind("Expression", "PinkEyesGrinToggleKey", Key.F9, "Toggle glowing pink eyes and the toothy grin. Starts off.");
+            SmileStrength = Config.Bind("Expression", "SmileStrength", 70f, "Smile expression strength, 0 to 100. Smiling starts off.");
             StartCoroutine(LoadModels());
         }
 
